@@ -41,3 +41,20 @@ public sealed class LauncherOAuthExchangeRequest
     public string FlowId { get; set; } = string.Empty;
     public string PollToken { get; set; } = string.Empty;
 }
+
+public sealed class LauncherAuthSnapshot
+{
+    public List<string> Roles { get; set; } = [];
+}
+
+public sealed class LauncherBootstrapSnapshot
+{
+    public string AvailableVersion { get; set; } = string.Empty;
+}
+
+public sealed class LauncherProfileArtifact
+{
+    public string Version { get; set; } = string.Empty;
+    public string DownloadUrl { get; set; } = string.Empty;
+    public string Sha256 { get; set; } = string.Empty;
+}

@@ -288,18 +288,19 @@ public sealed class LauncherBackendClient : IDisposable
     {
         if (string.IsNullOrWhiteSpace(serverUrl))
         {
-            return "https://backend.example";
+            return LauncherClientState.ProductionServerUrl;
         }
 
         var normalized = serverUrl.Trim().TrimEnd('/');
-        return IsLegacyLocalDefault(normalized) ? "https://backend.example" : normalized;
+        return IsLegacyLocalDefault(normalized) ? LauncherClientState.ProductionServerUrl : normalized;
     }
 
     public static string BuildAbsoluteUrl(string serverUrl, string urlOrPath)
     {
         // Absolute URLs, such as download links returned by the server, are used as is and ignore
-        // serverUrl.
-        if (Uri.TryCreate(urlOrPath, UriKind.Absolute, out var absolute))
+        // serverUrl. Outside Windows a path such as "/auth/login" parses as a file URI, so that is
+        // not taken as one.
+        if (Uri.TryCreate(urlOrPath, UriKind.Absolute, out var absolute) && !absolute.IsFile)
         {
             return absolute.ToString();
         }

@@ -131,7 +131,7 @@ public static class LauncherRuntimeService
             }
 
             LauncherPackageInstaller.ValidateZipArchive(zipPath);
-            LauncherPackageInstaller.ExtractZip(zipPath, extractedRoot, cleanDirectory: true);
+            LauncherPackageInstaller.ExtractZip(zipPath, extractedRoot, cleanTarget: true);
             var normalizedRoot = NormalizeArtifactRoot(extractedRoot);
             EnsureCoreExecutablePresent(normalizedRoot);
             MaterializeVersionCache(normalizedRoot, cachedVersionRoot);
