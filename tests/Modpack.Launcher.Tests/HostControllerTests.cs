@@ -97,6 +97,22 @@ public class HostControllerTests(BackendFixture backend) : AppRootTest, IClassFi
     }
 
     [Fact]
+    public async Task OAuthWaitPollsUntilTheBrowserCompletesTheFlow()
+    {
+        LauncherHostCommandContext? context = null;
+        using var controller = CreateController((c, _) => Task.FromResult<object?>(context = c));
+        await Send(controller, "custom.capture");
+        var start = await context!.BackendClient.StartLauncherOAuthAsync(backend.Url, "google", "login");
+
+        var wait = context.WaitForOAuthCompletionAsync(start);
+        await Task.Delay(300);
+        Assert.False(wait.IsCompleted);
+        (await new HttpClient().GetAsync(start.AuthorizationUrl)).EnsureSuccessStatusCode();
+
+        Assert.Equal("player", (await wait).Username);
+    }
+
+    [Fact]
     public async Task CustomDispatcherGetsUnhandledMethodsAndItsContextNeedsSignIn()
     {
         LauncherHostCommandContext? seen = null;
