@@ -298,9 +298,9 @@ public sealed class LauncherBackendClient : IDisposable
     public static string BuildAbsoluteUrl(string serverUrl, string urlOrPath)
     {
         // Absolute URLs, such as download links returned by the server, are used as is and ignore
-        // serverUrl. Outside Windows a path such as "/auth/login" parses as a file URI, so that is
-        // not taken as one.
-        if (Uri.TryCreate(urlOrPath, UriKind.Absolute, out var absolute) && !absolute.IsFile)
+        // serverUrl. A path such as "/auth/login" parses as an absolute file URI outside Windows,
+        // so a path that starts with a slash is never taken as one.
+        if (!urlOrPath.StartsWith('/') && Uri.TryCreate(urlOrPath, UriKind.Absolute, out var absolute))
         {
             return absolute.ToString();
         }
