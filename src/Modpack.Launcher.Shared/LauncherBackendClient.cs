@@ -130,13 +130,13 @@ public sealed class LauncherBackendClient : IDisposable
     {
         var path = $"/oauth/{provider}/start?mode={Uri.EscapeDataString(flowType)}&client=launcher";
         using var response = await _httpClient.GetAsync(BuildAbsoluteUrl(serverUrl, path), cancellationToken);
-        var json = await ReadJsonAsync<OAuthStartResponse>(response, cancellationToken);
-        if (!response.IsSuccessStatusCode || json is null || !json.Success)
+        var result = await ReadJsonAsync<OAuthStartResponse>(response, cancellationToken);
+        if (!response.IsSuccessStatusCode || result is null || !result.Success)
         {
-            throw new InvalidOperationException(json?.Message ?? $"Backend returned {(int)response.StatusCode}.");
+            throw new InvalidOperationException(result?.Message ?? $"Backend returned {(int)response.StatusCode}.");
         }
 
-        return json;
+        return result;
     }
 
     public async Task<OAuthStartResponse> StartLauncherLinkAsync(
@@ -151,13 +151,13 @@ public sealed class LauncherBackendClient : IDisposable
             : "/me/external/discord/link/start?client=launcher";
         using var request = CreateRequest(HttpMethod.Post, serverUrl, path, token);
         using var response = await _httpClient.SendAsync(request, cancellationToken);
-        var json = await ReadJsonAsync<OAuthStartResponse>(response, cancellationToken);
-        if (!response.IsSuccessStatusCode || json is null || !json.Success)
+        var result = await ReadJsonAsync<OAuthStartResponse>(response, cancellationToken);
+        if (!response.IsSuccessStatusCode || result is null || !result.Success)
         {
-            throw new InvalidOperationException(json?.Message ?? $"Backend returned {(int)response.StatusCode}.");
+            throw new InvalidOperationException(result?.Message ?? $"Backend returned {(int)response.StatusCode}.");
         }
 
-        return json;
+        return result;
     }
 
     public async Task<LauncherOAuthStatusResponse> GetLauncherOAuthStatusAsync(
@@ -166,22 +166,22 @@ public sealed class LauncherBackendClient : IDisposable
         string pollToken,
         CancellationToken cancellationToken = default)
     {
-        var url = "/oauth/launcher/status?flowId=" + Uri.EscapeDataString(flowId) + "&pollToken=" + Uri.EscapeDataString(pollToken);
-        using var response = await _httpClient.GetAsync(BuildAbsoluteUrl(serverUrl, url), cancellationToken);
-        var json = await ReadJsonAsync<LauncherOAuthStatusResponse>(response, cancellationToken);
-        if (json is null)
+        var path = "/oauth/launcher/status?flowId=" + Uri.EscapeDataString(flowId) + "&pollToken=" + Uri.EscapeDataString(pollToken);
+        using var response = await _httpClient.GetAsync(BuildAbsoluteUrl(serverUrl, path), cancellationToken);
+        var result = await ReadJsonAsync<LauncherOAuthStatusResponse>(response, cancellationToken);
+        if (result is null)
         {
             throw new InvalidOperationException("Backend вернул пустой OAuth status.");
         }
 
         // A non-success status with Status "Pending" is returned to the caller instead of thrown,
         // so polling can continue.
-        if (!response.IsSuccessStatusCode && !string.Equals(json.Status, "Pending", StringComparison.OrdinalIgnoreCase))
+        if (!response.IsSuccessStatusCode && !string.Equals(result.Status, "Pending", StringComparison.OrdinalIgnoreCase))
         {
-            throw new InvalidOperationException(json.Message);
+            throw new InvalidOperationException(result.Message);
         }
 
-        return json;
+        return result;
     }
 
     public async Task<LauncherOAuthExchangeResponse> ExchangeLauncherOAuthAsync(
@@ -198,13 +198,13 @@ public sealed class LauncherBackendClient : IDisposable
             Content = JsonContent.Create(payload)
         };
         using var response = await _httpClient.SendAsync(request, cancellationToken);
-        var json = await ReadJsonAsync<LauncherOAuthExchangeResponse>(response, cancellationToken);
-        if (!response.IsSuccessStatusCode || json is null || !json.Success)
+        var result = await ReadJsonAsync<LauncherOAuthExchangeResponse>(response, cancellationToken);
+        if (!response.IsSuccessStatusCode || result is null || !result.Success)
         {
-            throw new InvalidOperationException(json?.Message ?? $"Backend returned {(int)response.StatusCode}.");
+            throw new InvalidOperationException(result?.Message ?? $"Backend returned {(int)response.StatusCode}.");
         }
 
-        return json;
+        return result;
     }
 
     public async Task<ExternalAccountsResponse> GetExternalAccountsAsync(string serverUrl, string token, CancellationToken cancellationToken = default)
