@@ -125,10 +125,8 @@ public static class LauncherHostSnapshotFactory
             return "--";
         }
 
-        var local = value.Value;
         // Stored times are UTC and are shown in local time. For example, 12:00 UTC shows as 15:00
         // on a UTC+3 machine.
-        local = local.ToLocalTime();
-        return local.ToString("dd.MM.yyyy HH:mm");
+        return value.Value.ToLocalTime().ToString("dd.MM.yyyy HH:mm");
     }
 }

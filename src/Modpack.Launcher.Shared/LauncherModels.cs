@@ -107,9 +107,7 @@ public static class LauncherStateStorage
     {
         LauncherPaths.EnsureDirectories();
 
-        var state = new LauncherClientState();
-        var legacyToken = string.Empty;
-        if (!TryReadState(LauncherPaths.StatePath, out state, out legacyToken)
+        if (!TryReadState(LauncherPaths.StatePath, out var state, out var legacyToken)
             && !TryReadState(LauncherPaths.StateBackupPath, out state, out legacyToken))
         {
             state = new LauncherClientState();
@@ -287,10 +285,10 @@ public static class LauncherVersionInfo
         }
 
         // Build metadata after '+' is dropped before parsing.
-        var build = value.IndexOf('+');
-        if (build >= 0)
+        var buildMetadataStart = value.IndexOf('+');
+        if (buildMetadataStart >= 0)
         {
-            value = value.Substring(0, build);
+            value = value.Substring(0, buildMetadataStart);
         }
 
         if (Version.TryParse(value, out var parsed))
