@@ -62,7 +62,7 @@ public partial class MainWindow
             Browser.CoreWebView2.Settings.AreDefaultContextMenusEnabled = System.Diagnostics.Debugger.IsAttached;
             // Only requests under this host are intercepted and served from embedded assets, so
             // the UI loads without a web server or files on disk.
-            Browser.CoreWebView2.AddWebResourceRequestedFilter("https://appassets.local/*", CoreWebView2WebResourceContext.All);
+            Browser.CoreWebView2.AddWebResourceRequestedFilter($"https://{LauncherHostShellUtilities.VirtualHost}/*", CoreWebView2WebResourceContext.All);
             Browser.CoreWebView2.WebResourceRequested += Browser_WebResourceRequested;
             Browser.CoreWebView2.WebMessageReceived += Browser_WebMessageReceived;
             // Navigation is set last, after both handlers are attached, so the first asset request

@@ -5,7 +5,7 @@ namespace Modpack.Launcher.Shared;
 
 /// <summary>
 /// Settings the host supplies to configure a controller instance; InitializeState receives the
-/// initial state together with a string value.
+/// initial state together with the path of the running executable.
 /// </summary>
 public sealed class LauncherHostControllerOptions
 {
